@@ -34,7 +34,8 @@ class AdvancedInstaller
     static async Task Main(string[] args)
     {
         Console.Title = "ECHO Software Installer";
-        Console.SetBufferSize(Console.WindowWidth, Console.WindowHeight);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            Console.SetBufferSize(Console.WindowWidth, Console.WindowHeight);
         Console.WriteLine("\r\n█▀▀\u2003█▀▀\u2003█░█\u2003█▀█\u2003 \u2003█\u2003█▄░█\u2003█▀\u2003▀█▀\u2003▄▀█\u2003█░░\u2003█░░\u2003█▀▀\u2003█▀█\r\n██▄\u2003█▄▄\u2003█▀█\u2003█▄█\u2003 \u2003█\u2003█░▀█\u2003▄█\u2003░█░\u2003█▀█\u2003█▄▄\u2003█▄▄\u2003██▄\u2003█▀▄\r\n");
         TypeWrite("Welcome to ECHO Software Installer!\n", 30);
         ShowHelp();
@@ -126,6 +127,8 @@ class AdvancedInstaller
         var filename = Path.GetFileName(uri.LocalPath);
         var fileName = !string.IsNullOrEmpty(Path.GetExtension(filename)) ? filename : $"{softwareName}.exe";
         
+        var mirror = Environment.GetEnvironmentVariable("INSTALLER_MIRROR");
+        if (!string.IsNullOrEmpty(mirror)) url = $"{mirror}/{fileName}";
         TypeWrite($"Downloading {fileName}...", 30);
         
         using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead)) {
