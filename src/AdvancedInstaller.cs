@@ -60,6 +60,7 @@ class AdvancedInstaller
                 case "help":
                     ShowHelp();
                     break;
+                case null:
                 case "exit":
                     TypeWrite("Exiting installer... Goodbye!", 30);
                     return;
@@ -154,6 +155,8 @@ class AdvancedInstaller
             using (var process = Process.Start(psi))
             {
                 process?.WaitForExit();
+                if (process != null && process.ExitCode != 0)
+                    throw new Exception($"Installer exited with code {process.ExitCode}.");
             }
         }
         catch (Exception ex)

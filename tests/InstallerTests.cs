@@ -10,7 +10,7 @@ public class InstallerTests
     static readonly string[] Names = { "Visual Studio Code", "Chrome", "Python 3.12.1", "OBS Studio", "Discord", "Greenshot", "UltraViewer", "VLC", "Winrar" };
     static readonly byte[] Setup = File.ReadAllBytes(Path.Combine(Root, "stubs/Setup/bin/Debug/net48/Setup.exe"));
 
-    static (string Output, string Folder) Run(string typed, string mirror = null)
+    static (string Output, string Folder) Run(string typed, string mirror = null, string setupExitCode = null)
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         var psi = new ProcessStartInfo("mono", Path.Combine(Root, "src/bin/Debug/net48/AdvancedInstaller.exe"))
@@ -18,6 +18,7 @@ public class InstallerTests
             WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true
         };
         if (mirror != null) psi.Environment["INSTALLER_MIRROR"] = mirror;
+        if (setupExitCode != null) psi.Environment["SETUP_EXIT_CODE"] = setupExitCode;
         using var process = Process.Start(psi);
         var output = process.StandardOutput.ReadToEndAsync();
         process.StandardInput.Write(typed + "exit\n");
@@ -91,12 +92,14 @@ public class InstallerTests
     [Fact]
     public void InstallReportsErrors()
     {
-        var mirror = Mirror(("Discord.exe", "not a program"u8.ToArray()));
-        var output = Run("install\nNotepad\ninstall\n\ninstall\nVLC\ninstall\nDiscord\n", mirror).Output;
+        var mirror = Mirror(("Discord.exe", "not a program"u8.ToArray()), ("ChromeSetup.exe", Setup));
+        var output = Run("install\nNotepad\ninstall\n\ninstall\nVLC\ninstall\nDiscord\ninstall\nChrome\n", mirror, "1").Output;
         Assert.Equal(2, Count(output, "Software not found in repository!"));
         Assert.Equal(2, Count(output, "Available Software:"));
         Assert.Contains("Error: Response status code does not indicate success: 404", output);
         Assert.Matches(@"Installation error: .+\s+Error: ", output);
+        Assert.Contains("[setup] ChromeSetup.exe done", output);
+        Assert.Contains("Error: Installer exited with code 1.", output);
         Assert.DoesNotContain("installed successfully", output);
     }
 
