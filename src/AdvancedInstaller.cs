@@ -125,8 +125,8 @@ class AdvancedInstaller
     static async Task<string> DownloadFile(string url, string softwareName)
     {
         var uri = new Uri(url);
-        var filename = Path.GetFileName(uri.LocalPath);
-        var fileName = !string.IsNullOrEmpty(Path.GetExtension(filename)) ? filename : $"{softwareName}.exe";
+        var urlFileName = Path.GetFileName(uri.LocalPath);
+        var fileName = !string.IsNullOrEmpty(Path.GetExtension(urlFileName)) ? urlFileName : $"{softwareName}.exe";
         
         var mirror = Environment.GetEnvironmentVariable("INSTALLER_MIRROR");
         if (!string.IsNullOrEmpty(mirror)) url = $"{mirror}/{fileName}";
